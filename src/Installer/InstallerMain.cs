@@ -188,7 +188,9 @@ namespace RangerInstaller.Installer
             };
 
             InstallResult result;
-            using (_cancelFilePath == null ? null : new Timer(_ => CheckCancelFile(), null, 0, CancelFilePollIntervalMillis))
+            CheckCancelFile();
+            using (_cancelFilePath == null ? null : new Timer(_ => CheckCancelFile(), null, CancelFilePollIntervalMillis,
+                       CancelFilePollIntervalMillis))
             {
                 IInstallStep step = null;
                 try

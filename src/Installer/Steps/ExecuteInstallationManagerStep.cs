@@ -118,6 +118,9 @@ namespace RangerInstaller.Installer.Steps
                             requestedCancel = true;
                         }
                     }
+                    // Only the overload without timeout waits until the asynchronous output
+                    // handlers have seen all of standard output.
+                    process.WaitForExit();
 
                     if (_installResult == null || ((process.ExitCode != 0) && (_installResult.LocalizedErrorMessage == null)))
                     {
