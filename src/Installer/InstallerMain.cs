@@ -165,7 +165,8 @@ namespace RangerInstaller.Installer
         {
             try
             {
-                if (File.Exists(_cancelFilePath) && File.ReadAllText(_cancelFilePath).Trim() == "1")
+                if (!_cancelTokenSource.IsCancellationRequested && File.Exists(_cancelFilePath) &&
+                    File.ReadAllText(_cancelFilePath).Trim() == "1")
                     Cancel();
             }
             catch (Exception e)
