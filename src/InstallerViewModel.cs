@@ -44,6 +44,7 @@ public class InstallerViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(OrganizationName));
             OnPropertyChanged(nameof(ProductName));
             OnPropertyChanged(nameof(StartAppButtonLabel));
+            OnPropertyChanged(nameof(MadeWithLoveVisibility));
         }
     }
 
@@ -147,6 +148,7 @@ public class InstallerViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(ExitButtonVisibility));
             OnPropertyChanged(nameof(CancelButtonVisibility));
             OnPropertyChanged(nameof(StartAppButtonVisibility));
+            OnPropertyChanged(nameof(StartProcessButtonEnabled));
         }
     }
 
@@ -158,6 +160,11 @@ public class InstallerViewModel : INotifyPropertyChanged
             _command = value;
             OnPropertyChanged();
             OnPropertyChanged(nameof(UsageTermsVisibility));
+            OnPropertyChanged(nameof(InfoText));
+            OnPropertyChanged(nameof(StartProcessButtonLabel));
+            OnPropertyChanged(nameof(StartAppButtonVisibility));
+            OnPropertyChanged(nameof(CreateDesktopShortcutVisibility));
+            UpdateExitButtonStyle();
         }
     }
 

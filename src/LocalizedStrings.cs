@@ -116,10 +116,9 @@ public static class LocalizedStrings
         // Added even when empty, which happens under the invariant culture; that lookup just
         // misses.
         tries.Add(cultureName);
-        if (!String.IsNullOrEmpty(cultureName))
+        // RegionInfo needs a specific culture; a neutral one such as "de" has no region to add.
+        if (!String.IsNullOrEmpty(cultureName) && !cultureInfo.IsNeutralCulture)
         {
-            // RegionInfo needs a specific culture; for a neutral name such as "de" it throws, and
-            // that exception makes the static initializer fail.
             var regionInfo = new RegionInfo(cultureName);
             var twoCountryCode = regionInfo.TwoLetterISORegionName;
             // Rebuilds the name from two-letter codes, for example a culture with a script or

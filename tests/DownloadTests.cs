@@ -87,6 +87,21 @@ namespace RangerInstaller.Tests
                 .Replace("{PRODUCT_NAME}", _appInfo.ProductName), e.Message);
         }
 
+        [Fact]
+        public void CancelledDownloadReleasesTheFilesItWrote()
+        {
+            PublishVersion(SystemTools.GetOsArch(), "1.0", 1000);
+            var packagePath = Path.Combine(_packages.Root, "p.zip");
+            var managerPath = Path.Combine(_packages.Root, "m.exe");
+            var step = new DownloadLatestProductVersionStep(_appInfo, packagePath, managerPath, 1,
+                new CancellationToken(true), InstallCommand.Install);
+
+            Assert.Throws<OperationCanceledException>(() => step.Install(status => { }));
+
+            new FileStream(packagePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            new FileStream(managerPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
+
         private string WriteManagerScript(string script)
         {
             var path = Path.Combine(_packages.Root, "manager.sh");

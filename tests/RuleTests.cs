@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Threading;
@@ -35,6 +36,26 @@ namespace RangerInstaller.Tests
             Assert.Equal("", success.MainExePath);
 
             Assert.Null(InstallerStatusProtocol.TryParseLine("Mono: some warning on standard output"));
+        }
+
+        [Fact]
+        public void StringsLoadUnderALanguageWithoutRegion()
+        {
+            var domain = AppDomain.CreateDomain("neutral-culture", null, AppDomain.CurrentDomain.SetupInformation);
+            var previous = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                domain.DoCallBack(() =>
+                {
+                    Thread.CurrentThread.CurrentUICulture = new CultureInfo("en");
+                    Assert.NotEmpty(LocalizedStrings.ExitButtonLabel);
+                });
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = previous;
+                AppDomain.Unload(domain);
+            }
         }
 
         private static byte[] MakeZip(string entryName, string content)

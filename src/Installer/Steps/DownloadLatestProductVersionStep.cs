@@ -103,40 +103,53 @@ namespace RangerInstaller.Installer.Steps
             downloads.Add(new Download(latestVersion.PackageUrl, _packageDestPath, _cancelToken));
 
             long totalSize = 0;
-            foreach (var download in downloads)
+            // A server that sends no Content-Length reports -1: the progress is unknown then.
+            bool totalSizeKnown = true;
+            try
             {
-                download.Begin();
-                totalSize += download.TotalSize;
-            }
-
-            var progressUpdateStopwatch = new Stopwatch();
-            progressUpdateStopwatch.Start();
-            bool done;
-            do
-            {
-                done = true;
-                long totalRead = 0;
                 foreach (var download in downloads)
                 {
-                    bool workDone = download.Work();
-                    if (workDone)
-                        done = false;
-                    totalRead += download.TotalRead;
+                    download.Begin();
+                    totalSizeKnown &= download.TotalSize >= 0;
+                    totalSize += download.TotalSize;
                 }
 
-                // be sure to not cause to many UI updates
-                if (!((progressUpdateStopwatch.ElapsedMilliseconds >= 200) || done))
-                    continue;
-                progressUpdateStopwatch.Restart();
+                var progressUpdateStopwatch = new Stopwatch();
+                progressUpdateStopwatch.Start();
+                bool done;
+                do
+                {
+                    done = true;
+                    long totalRead = 0;
+                    foreach (var download in downloads)
+                    {
+                        bool workDone = download.Work();
+                        if (workDone)
+                            done = false;
+                        totalRead += download.TotalRead;
+                    }
 
-                double progress = totalRead;
-                double progressRatio = (double)progress / totalSize;
-                long progressInMb = (long)Math.Round(progress / 1048576);
-                long totalSizeInMb = (long)Math.Round(totalSize / 1048576.0);
-                string statusLabel = LocalizedStrings.StatusDownloading +
-                                     string.Format(" {0} MB / {1} MB", progressInMb, totalSizeInMb);
-                statusCallback(new InstallStatus(statusLabel, progressRatio));
-            } while (!done);
+                    // be sure to not cause to many UI updates
+                    if (!((progressUpdateStopwatch.ElapsedMilliseconds >= 200) || done))
+                        continue;
+                    progressUpdateStopwatch.Restart();
+
+                    double progress = totalRead;
+                    double progressRatio = totalSizeKnown ? (double)progress / totalSize : -1;
+                    long progressInMb = (long)Math.Round(progress / 1048576);
+                    long totalSizeInMb = (long)Math.Round(totalSize / 1048576.0);
+                    string statusLabel = LocalizedStrings.StatusDownloading + (totalSizeKnown
+                        ? string.Format(" {0} MB / {1} MB", progressInMb, totalSizeInMb)
+                        : string.Format(" {0} MB", progressInMb));
+                    statusCallback(new InstallStatus(statusLabel, progressRatio));
+                } while (!done);
+            }
+            finally
+            {
+                // A cancelled or failed download must not keep its file or connection open.
+                foreach (var download in downloads)
+                    download.Dispose();
+            }
 
             // don't change the label, just advance the progress bar to 100%
             statusCallback(new InstallStatus(LocalizedStrings.StatusDownloading, 1));

@@ -34,9 +34,19 @@ namespace RangerInstaller.Installer.Tools
             Stream stream = new FileStream(zipPath, FileMode.Open, FileAccess.Read);
             // Locates the archive by its trailer rather than assuming it starts at offset zero, so
             // a ZIP appended to an executable also opens.
-            var range = FindEmbeddedZipData(stream);
+            FileRange range;
+            try
+            {
+                range = FindEmbeddedZipData(stream);
+            }
+            catch (Exception)
+            {
+                stream.Dispose();
+                throw;
+            }
             if (range == null)
             {
+                stream.Dispose();
                 throw new InvalidDataException("Not a valid ZIP file.");
             }
 
