@@ -62,7 +62,7 @@ namespace RangerInstaller.Installer.Tools
                 {
                     stream = new SubStream(stream, range.Start, range.Length);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // catch and dispose if constructor throws
                     // because archive does not take ownership of stream in that case
@@ -76,7 +76,7 @@ namespace RangerInstaller.Installer.Tools
                 // On success the returned archive owns the stream and disposes it with itself.
                 return new ZipArchive(stream, ZipArchiveMode.Read);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // catch and dispose if constructor throws
                 // because archive does not take ownership of stream in that case
@@ -85,15 +85,15 @@ namespace RangerInstaller.Installer.Tools
             }
         }
 
-        public static T LoadJsonFileFromZip<T>(string zipPath, string filePathinZip)
+        public static T LoadJsonFileFromZip<T>(string zipPath, string filePathInZip)
         {
             using (var archive = OpenZipFile(zipPath))
             {
-                var zippedProductInfoFile = archive.GetEntry(filePathinZip);
+                var zippedProductInfoFile = archive.GetEntry(filePathInZip);
                 if (zippedProductInfoFile == null)
                 {
                     // The message has no closing quote after the entry name.
-                    throw new FileNotFoundException("File '" + filePathinZip + " not found in package archive.");
+                    throw new FileNotFoundException("File '" + filePathInZip + " not found in package archive.");
                 }
             
                 using (var productInfoJsonStream = zippedProductInfoFile.Open())
@@ -263,9 +263,9 @@ namespace RangerInstaller.Installer.Tools
                     uint cdStart = BitConverter.ToUInt32(buf, pos + 16);
 
                     // Length of the archive comment following the trailer.
-                    uint cdNskip = BitConverter.ToUInt16(buf, (pos + 20));  // comment_len
+                    uint commentLength = BitConverter.ToUInt16(buf, pos + 20);
 
-                    long archiveEndOffset = eocdOffset + MinEocdTrailerSize + cdNskip;
+                    long archiveEndOffset = eocdOffset + MinEocdTrailerSize + commentLength;
 
                     // can only read at valid positions
                     long archiveStartOffset = eocdOffset - cdSize - cdStart;
