@@ -135,7 +135,7 @@ namespace RangerInstaller.Installer.Steps
                     progressUpdateStopwatch.Restart();
 
                     double progress = totalRead;
-                    double progressRatio = totalSizeKnown ? (double)progress / totalSize : -1;
+                    double progressRatio = totalSizeKnown ? progress / totalSize : -1;
                     long progressInMb = (long)Math.Round(progress / 1048576);
                     long totalSizeInMb = (long)Math.Round(totalSize / 1048576.0);
                     string statusLabel = LocalizedStrings.StatusDownloading + (totalSizeKnown
@@ -226,7 +226,7 @@ namespace RangerInstaller.Installer.Steps
                 if (bytesRead == 0)
                 {
                     _finished = true;
-                    this.Dispose();
+                    Dispose();
                     return false;
                 }
 

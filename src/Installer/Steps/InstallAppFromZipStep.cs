@@ -42,8 +42,7 @@ namespace RangerInstaller.Installer.Steps
 
         public InstallResult GetSuccessInstallResult()
         {
-            var info = new InstallResult(null, NeedReboot(), _appDir, Path.Combine(_appDir, _packageInfo.MainExePath));
-            return info;
+            return new InstallResult(null, NeedReboot(), _appDir, Path.Combine(_appDir, _packageInfo.MainExePath));
         }
 
         public static string GetDefaultAppDir(string productName)

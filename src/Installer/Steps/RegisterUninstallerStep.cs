@@ -49,8 +49,8 @@ namespace RangerInstaller.Installer.Steps
 
             string installationManagerPath = Path.Combine(_appDir, "InstallationManager.exe");
             string uninstallString =
-                "\"" + installationManagerPath + "\"" + " --command " + InstallerMain.CommandValueUninstall;
-            string quietUninstallString = "\"" + installationManagerPath + "\"" + " --command " +
+                "\"" + installationManagerPath + "\"" + " " + InstallerMain.CommandArg + " " + InstallerMain.CommandValueUninstall;
+            string quietUninstallString = "\"" + installationManagerPath + "\"" + " " + InstallerMain.CommandArg + " " +
                                           InstallerMain.CommandValueUninstall + " " + InstallerMain.NoUiSwitch;
 
             var keyPath = GetAppUninstallKeyPath(_packageInfo);

@@ -32,8 +32,7 @@ namespace RangerInstaller.Installer.Steps
 
         public InstallResult GetSuccessInstallResult()
         {
-            var info = new InstallResult(null, NeedReboot(), _appDir, null);
-            return info;
+            return new InstallResult(null, NeedReboot(), _appDir, null);
         }
 
         protected override List<IInstallStep> CreateSteps()
