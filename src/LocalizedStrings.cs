@@ -120,15 +120,14 @@ public static class LocalizedStrings
         if (!String.IsNullOrEmpty(cultureName) && !cultureInfo.IsNeutralCulture)
         {
             var regionInfo = new RegionInfo(cultureName);
-            var twoCountryCode = regionInfo.TwoLetterISORegionName;
+            var twoLetterCountryCode = regionInfo.TwoLetterISORegionName;
             // Rebuilds the name from two-letter codes, for example a culture with a script or
             // three-letter part becomes language plus country only.
-            var twoLanguageCode = cultureInfo.TwoLetterISOLanguageName + "-" + twoCountryCode;
+            var twoLetterCultureName = cultureInfo.TwoLetterISOLanguageName + "-" + twoLetterCountryCode;
             // Fully specified (ie "de-DE")
-            tries.Add(twoLanguageCode);
+            tries.Add(twoLetterCultureName);
         }
 
-        tries.Add(cultureInfo.TwoLetterISOLanguageName);
         tries.Add(cultureInfo.TwoLetterISOLanguageName);
         // A specified sibling - pick an arbitrary one (ie: if current culture was "en-GB" we'd pick "en-US")
         var specific = CultureInfo.CreateSpecificCulture(cultureInfo.TwoLetterISOLanguageName).Name;

@@ -56,11 +56,11 @@ namespace RangerInstaller.Installer.Steps
                 currDirPathSep = currDirPathSep + Path.DirectorySeparatorChar;
             }
 
-            var descendentAndSelfPaths =
+            var descendentPaths =
                 Directory.GetFileSystemEntries(currDirPath, "*", SearchOption.AllDirectories)
                     .OrderByDescending(s => s.Length).ToArray();
             var descendentRelPaths = new List<string>();
-            foreach (var currChild in descendentAndSelfPaths)
+            foreach (var currChild in descendentPaths)
             {
                 if (!currChild.StartsWith(currDirPathSep))
                 {
